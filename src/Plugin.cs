@@ -49,7 +49,7 @@ namespace ValheimMarket
         void OnDestroy()
         {
             if (UI != null) UI.Close();
-            if (harmony != null) harmony.UnpatchSelf();
+            if (harmony != null) harmony.UnpatchAll(harmony.Id);
             Server = null;
             NpcManager = null;
             Instance = null;

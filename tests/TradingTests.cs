@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using StandIn;
 using UnityEngine;
@@ -185,6 +186,21 @@ namespace Tests
             Assert.Equal("Collected", Status);
             Assert.Equal(10, Count("Wood"));
             Assert.Contains("Nothing to collect", Ui.Screen());
+        }
+    
+
+        [Fact]
+        public void TheMarketIsReadBackAndABadSaveIsNotLoaded()
+        {
+            RagnarPosts();
+            Login("Ragnar");
+            Open();
+            Click("My Shop");
+            Assert.Contains("YOUR LISTINGS\nWood\n10 for 25 coins", Ui.Screen());
+            File.WriteAllBytes(Path.Combine(Folder, "config", "ValheimMarket", ZNet.WorldUID + ".market"), new byte[] { 2, 0, 0, 0, 0, 0, 0, 0 });
+            Login("Ragnar");
+            Open();
+            Assert.Contains("Market save is unavailable", Ui.Screen());
         }
     }
 }

@@ -149,5 +149,57 @@ namespace Tests
             ZRoutedRpc.instance.Deliver(UlfUid, Rpc, Chunk(Request(Guid.NewGuid(), MarketAction.Buy, stall, ragnar.GetPlayerID(), listing, 25, null)));
             Assert.Equal("refused: Move closer to the market stall", Result(UlfUid));
         }
+
+        [Fact]
+        public void TheClientTakesAGrantOnceAndOnlyFromTheServer()
+        {
+            RagnarJoinsAsClient();
+            var claim = Guid.NewGuid();
+            var blob = ItemBlob.FromItem(Item("Wood"), 5);
+            var grant = MarketCodec.Encode(w => { w.Write((byte)WireKind.ClaimGrant); w.Write(MarketCodec.Protocol); MarketCodec.WriteGuid(w, claim); blob.Write(w); });
+            ZRoutedRpc.instance.Deliver(UlfUid, Rpc, Chunk(grant));
+            Assert.Equal(30, Count("Wood"));
+            Assert.Empty(ZRoutedRpc.instance.Outbox);
+            ZRoutedRpc.instance.Deliver(ServerUid, Rpc, Chunk(grant));
+            ZRoutedRpc.instance.Deliver(ServerUid, Rpc, Chunk(grant));
+            Assert.Equal(35, Count("Wood"));
+            var acks = Sent(ServerUid);
+            Assert.Equal(2, acks.Count);
+            Assert.All(acks, x => Assert.Equal(WireKind.ClaimAck, (WireKind)x[0]));
+        }
+
+        [Fact]
+        public void AnUnreadableJournalIsReportedAndNothingIsResent()
+        {
+            RagnarJoinsAsClient();
+            var journal = Path.Combine(Folder, "config", "ValheimMarket", ZNet.WorldUID + "_" + Player.m_localPlayer.GetPlayerID() + ".pending");
+            StandInGame.Leave();
+            File.WriteAllBytes(journal, BitConverter.GetBytes(1001));
+            StandInGame.Join("Ragnar", false);
+            ZNet.instance.GetPeers().Add(new ZNetPeer { m_uid = ServerUid });
+            Frames();
+            Assert.Contains(StandInGame.Output, x => x.Contains("Market client journal could not be read"));
+            Assert.Empty(ZRoutedRpc.instance.Outbox);
+        }
+
+        [Fact]
+        public void TheTransportDropsMalformedChunksAndRefusesHugeMessages()
+        {
+            var stall = BuildStall(Boot()).GetComponent<MarketStall>();
+            var request = Request(Guid.NewGuid(), MarketAction.Snapshot, stall, 0, Guid.Empty, 0, null);
+            foreach (var (id, index, count, size) in new[] { ("short", 0, 1, 10), (new string('a', 32), 1, 1, 10), (new string('b', 32), 0, 301, 10), (new string('c', 32), 0, 1, 3501) })
+            {
+                var package = new ZPackage(); package.Write(id); package.Write(index); package.Write(count); package.Write(new byte[size]);
+                ZRoutedRpc.instance.Deliver(UlfUid, Rpc, package);
+            }
+            var halves = new ZPackage(); halves.Write(new string('d', 32)); halves.Write(0); halves.Write(2); halves.Write(request);
+            ZRoutedRpc.instance.Deliver(UlfUid, Rpc, halves);
+            var changed = new ZPackage(); changed.Write(new string('d', 32)); changed.Write(1); changed.Write(3); changed.Write(request);
+            ZRoutedRpc.instance.Deliver(UlfUid, Rpc, changed);
+            Assert.Empty(ZRoutedRpc.instance.Outbox);
+            ZRoutedRpc.instance.Deliver(UlfUid, Rpc, Chunk(request));
+            Assert.Equal("refused: Player is not ready", Result(UlfUid));
+            Assert.Throws<InvalidDataException>(() => MarketTransport.Send(UlfUid, new byte[1048577]));
+        }
     }
 }

@@ -140,16 +140,22 @@ namespace Example
         private static GameObject Target(string[] words)
         {
             int index = words.Length > 1 ? Number(words[1]) - 1 : -1;
+            if (nearby.Count == 0 || nearby.Any(x => x == null)) nearby = Near(Player.m_localPlayer);
             if (index >= 0 && index < nearby.Count && nearby[index] != null) return nearby[index];
             Console.WriteLine("No such thing nearby; type nearby for the list");
             return null;
         }
 
         /// <summary>Stalls, characters and items on the ground within 10 m, with their hover text.</summary>
+        private static List<GameObject> Near(Player player)
+        {
+            return Engine.AllObjects().Where(o => o.transform.parent == null && o != player.gameObject && o.GetComponent<ZNetView>() != null
+                && Vector3.Distance(o.transform.position, player.transform.position) <= 10f).ToList();
+        }
+
         private static void ListNearby(Player player)
         {
-            nearby = Engine.AllObjects().Where(o => o.transform.parent == null && o != player.gameObject && o.GetComponent<ZNetView>() != null
-                && Vector3.Distance(o.transform.position, player.transform.position) <= 10f).ToList();
+            nearby = Near(player);
             if (nearby.Count == 0) Console.WriteLine("Nothing within 10 m.");
             for (int i = 0; i < nearby.Count; i++)
             {

@@ -80,7 +80,9 @@ namespace Example
                 case "goto":
                     if (words.Length < 3) { Console.WriteLine("Usage: goto X Z"); break; }
                     float x = Decimal(words[1]), z = Decimal(words[2]);
-                    if (!player.Move(new Vector3(x, WorldGenerator.instance.GetHeight(x, z), z))) { Console.WriteLine("You can't move right now."); break; }
+                    var destination = new Vector3(x, WorldGenerator.instance.GetHeight(x, z), z);
+                    player.Move(destination); Engine.Frame(StandInGame.FrameSeconds);
+                    if (Vector3.Distance(player.transform.position, destination) > 0.01f) { Console.WriteLine("You can't move right now."); break; }
                     Console.WriteLine("You are at " + player.transform.position + " in " + WorldGenerator.instance.GetBiome(player.transform.position));
                     break;
                 case "build":

@@ -89,6 +89,7 @@ public class Player : Humanoid
     private string playerName = "";
     private GameObject attackTarget;
     private float attackDamage;
+    private Vector3? moveTarget;
 
     /// <summary>Makes this the local player of the character NAME, with a player id that stays the same for that name.</summary>
     public void SetLocalPlayer(string name)
@@ -106,17 +107,20 @@ public class Player : Humanoid
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool TakeInput() { return true; }
 
-    /// <summary>Walks to the point when the game takes input this frame.</summary>
-    public bool Move(Vector3 target)
+    /// <summary>Walks to the point in the next frame, if the game takes input then.</summary>
+    public void Move(Vector3 target) { moveTarget = target; }
+
+    /// <summary>Swings at the target in the next frame; the hit lands through PlayerAttackInput, as the game's attack input does.</summary>
+    public void Attack(GameObject target, float damage) { attackTarget = target; attackDamage = damage; }
+
+    private void Update()
     {
         var controller = GetComponent<PlayerController>();
-        if (!TakeInput() || (controller != null && !controller.TakeInput())) return false;
-        transform.position = target;
-        return true;
+        if (moveTarget.HasValue && TakeInput() && (controller == null || controller.TakeInput())) transform.position = moveTarget.Value;
+        moveTarget = null;
+        PlayerAttackInput();
+        attackTarget = null;
     }
-
-    /// <summary>Swings at the target; the hit lands through PlayerAttackInput, as the game's attack input does.</summary>
-    public void Attack(GameObject target, float damage) { attackTarget = target; attackDamage = damage; PlayerAttackInput(); attackTarget = null; }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void PlayerAttackInput()

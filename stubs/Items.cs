@@ -49,7 +49,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
     public ItemData m_itemData = new ItemData();
 
     public string GetHoverName() { return m_itemData.m_shared.m_name; }
-    public string GetHoverText() { return m_itemData.m_shared.m_name + " ×" + m_itemData.m_stack + "\n[<color=yellow><b>$KEY_Use</b></color>] Pick up"; }
+    public string GetHoverText() { return Localization.instance.Localize(m_itemData.m_shared.m_name + " ×" + m_itemData.m_stack + "\n[<color=yellow><b>$KEY_Use</b></color>] Pick up"); }
 
     /// <summary>Picking up moves the stack into the player's inventory and removes it from the ground.</summary>
     public bool Interact(Humanoid user, bool hold, bool alt)

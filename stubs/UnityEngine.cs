@@ -266,12 +266,11 @@ namespace UnityEngine
         public static void Frame(float deltaTime = 0.05f)
         {
             Time.Advance(deltaTime);
+            // As in the engine, every new behaviour starts before any behaviour updates this frame.
+            foreach (var behaviour in live.Where(x => !x.started).ToList())
+                if (!behaviour.destroyed && behaviour.enabled && behaviour.gameObject.activeInHierarchy) { behaviour.started = true; Send(behaviour, "Start"); }
             foreach (var behaviour in live.ToList())
-            {
-                if (behaviour.destroyed || !behaviour.enabled || !behaviour.gameObject.activeInHierarchy) continue;
-                if (!behaviour.started) { behaviour.started = true; Send(behaviour, "Start"); }
-                if (!behaviour.destroyed) Send(behaviour, "Update");
-            }
+                if (behaviour.started && !behaviour.destroyed && behaviour.enabled && behaviour.gameObject.activeInHierarchy) Send(behaviour, "Update");
             foreach (var value in PendingDestroy.ToList()) DestroyNow(value);
             PendingDestroy.Clear();
             Input.EndFrame();

@@ -61,6 +61,7 @@ namespace Tests
             Post("Stone", "5", "7");
             var bjorn = Login("Bjorn");
             bjorn.Move(new Vector3(60f, 0f, 30f));
+            Frames();
             StandInGame.Give("Flint", 3);
             BuildStall(bjorn);
             Open();

@@ -68,7 +68,7 @@ public class WearNTear : MonoBehaviour
 
 public class Container : MonoBehaviour, Hoverable
 {
-    public string GetHoverText() { return GetHoverName() + "\n[<color=yellow><b>$KEY_Use</b></color>] Open"; }
+    public string GetHoverText() { return Localization.instance.Localize(GetHoverName() + "\n[<color=yellow><b>$KEY_Use</b></color>] Open"); }
     public string GetHoverName() { return GetComponent<Piece>()?.m_name ?? "Chest"; }
 }
 

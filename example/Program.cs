@@ -33,7 +33,6 @@ namespace Example
   config KEY VALUE      change a mod setting in game
   quit                  leave; the plugin is destroyed";
 
-        private static List<GameObject> nearby = new List<GameObject>();
 
         private static void Main(string[] args)
         {
@@ -142,8 +141,8 @@ namespace Example
         private static GameObject Target(string[] words)
         {
             int index = words.Length > 1 ? Number(words[1]) - 1 : -1;
-            if (nearby.Count == 0 || nearby.Any(x => x == null)) nearby = Near(Player.m_localPlayer);
-            if (index >= 0 && index < nearby.Count && nearby[index] != null) return nearby[index];
+            var nearby = Near(Player.m_localPlayer);
+            if (index >= 0 && index < nearby.Count) return nearby[index];
             Console.WriteLine("No such thing nearby; type nearby for the list");
             return null;
         }
@@ -157,7 +156,7 @@ namespace Example
 
         private static void ListNearby(Player player)
         {
-            nearby = Near(player);
+            var nearby = Near(player);
             if (nearby.Count == 0) Console.WriteLine("Nothing within 10 m.");
             for (int i = 0; i < nearby.Count; i++)
             {

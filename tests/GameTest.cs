@@ -25,11 +25,20 @@ namespace Tests
         }
         protected Player Boot(string character = "Ragnar") { return Boot(Folder, character); }
 
-        /// <summary>Places a Market Stall from the Hammer's pieces 2 m ahead, as the build command does.</summary>
-        protected static GameObject BuildStall(Player player)
+        /// <summary>Places a build piece from the Hammer's pieces 2 m ahead, as the build command does.</summary>
+        protected static GameObject Build(Player player, string piece)
         {
-            var prefab = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces.Single(x => x.GetComponent<Piece>().m_name == "Market Stall");
+            var prefab = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces.Single(x => x.GetComponent<Piece>().m_name == piece);
             return player.PlacePiece(prefab, player.transform.position + player.transform.forward * 2f, player.transform.rotation);
+        }
+        protected static GameObject BuildStall(Player player) { return Build(player, "Market Stall"); }
+
+        /// <summary>N of the item as a market item blob, not taken from any inventory.</summary>
+        private protected static ItemBlob Blob(string prefab, int amount)
+        {
+            var item = ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.Clone();
+            item.m_stack = amount;
+            return ItemBlob.FromItem(item, amount);
         }
 
         protected static Player Login(string character) { return StandInGame.Login(character); }

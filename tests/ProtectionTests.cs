@@ -9,12 +9,6 @@ namespace Tests
     /// <summary>Stalls are protected, and the market window owns the input while it is open.</summary>
     public class ProtectionTests : GameTest
     {
-        private static GameObject Build(Player player, string piece)
-        {
-            var prefab = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces.Single(x => x.GetComponent<Piece>().m_name == piece);
-            return player.PlacePiece(prefab, player.transform.position + player.transform.forward * 2f, player.transform.rotation);
-        }
-
         [Fact]
         public void OnlyTheBuilderRemovesAStallAndItNeitherBreaksNorWears()
         {

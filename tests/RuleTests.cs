@@ -8,13 +8,6 @@ namespace Tests
     /// <summary>The rules that trading rests on: the store's refusals and repeats, item blobs and the codec's limits.</summary>
     public class RuleTests : GameTest
     {
-        private static ItemBlob Blob(string prefab, int amount)
-        {
-            var item = ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.Clone();
-            item.m_stack = amount;
-            return ItemBlob.FromItem(item, amount);
-        }
-
         private static string Refusal(Func<string> action) { return Assert.Throws<InvalidDataException>(() => action()).Message; }
 
         [Fact]

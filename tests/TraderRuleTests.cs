@@ -11,13 +11,6 @@ namespace Tests
     /// <summary>The rules of the trader: quotes, stock, owners, site planning and respawn timing.</summary>
     public class TraderRuleTests : GameTest
     {
-        private static ItemBlob Blob(string prefab, int amount)
-        {
-            var item = ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.Clone();
-            item.m_stack = amount;
-            return ItemBlob.FromItem(item, amount);
-        }
-
         [Fact]
         public void QuotesPayWholeBundlesOfWhatTheRegionBuys()
         {

@@ -52,7 +52,8 @@ namespace Tests
             StandInGame.Give("Wood", 5);
             BuildStall(player);
             Open();
-            Assert.Contains("[Edda the Trader • Meadows  (3)]", Ui.Screen());
+            Click("Edda the Trader • Meadows");
+            Assert.Contains("Visit this stall near 388, -237 to trade or collect.", Ui.Screen());
             Assert.Empty(Minimap.instance.m_pins);
             Click("✕");
             Frames();
@@ -168,6 +169,12 @@ namespace Tests
             Assert.Empty(WorldNpcManager.All("VM_NpcTrader"));
             Open();
             Assert.Contains("Edda's trading stall is disabled on this server.\n[Collect existing goods]\nMarket ready", Ui.Screen());
+            var stall = NearestStall().GetComponent<MarketStall>();
+            var ware = NpcMerchant.Stock(ZNet.WorldUID, WorldNpcManager.GameDay, stall.ShopId).First();
+            StandInGame.Give("Coins", ware.GoldPrice);
+            MarketPlugin.Client.Submit(MarketAction.Buy, stall.Id, stall.ShopId, ware.Id, ware.GoldPrice);
+            Assert.Equal("NPC merchant is disabled on this server", Status);
+            Assert.Equal(ware.GoldPrice, Count("Coins"));
             Click("✕");
             MarketPlugin.EnableNpcMerchant.Value = true;
             StandInGame.Run(10f);

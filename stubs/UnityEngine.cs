@@ -208,7 +208,6 @@ namespace UnityEngine
         private static GameObject Copy(GameObject original, Dictionary<Object, Object> map)
         {
             var transform = (Transform)Shallow(original.transform);
-            transform.children.Clear();
             var copy = new GameObject(original.name, transform) { layer = original.layer, active = original.active };
             map[original] = copy; map[original.transform] = transform;
             foreach (var component in original.components.Skip(1).Where(x => !x.destroyed))

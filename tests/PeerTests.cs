@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using StandIn;
 using UnityEngine;
 using ValheimMarket;
@@ -51,9 +52,10 @@ namespace Tests
             return MarketCodec.Decode(result, r => { r.ReadBytes(21); return (r.ReadBoolean() ? "ok: " : "refused: ") + r.ReadString(); });
         }
 
+        /// <summary>A request as the remote player's MarketClient builds it.</summary>
         private static byte[] Request(Guid id, MarketAction action, MarketStall stall, long shopOwner, Guid entity, int number, ItemBlob item)
         {
-            return MarketCodec.Encode(w => { w.Write((byte)WireKind.Request); w.Write(MarketCodec.Protocol); MarketCodec.WriteGuid(w, id); w.Write((byte)action); w.Write(stall.Id.UserID); w.Write(stall.Id.ID); w.Write(shopOwner); MarketCodec.WriteGuid(w, entity); w.Write(number); w.Write(item != null); item?.Write(w); });
+            return (byte[])typeof(MarketClient).GetMethod("BuildRequest", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { id, action, stall.Id, shopOwner, entity, number, item });
         }
 
         [Fact]

@@ -72,10 +72,9 @@ namespace Tests
         public void ADeadTraderWaitsForHerTimeAndForAPlayerNearby()
         {
             var player = Boot();
-            var stall = WorldNpcManager.All("VM_NpcStall").Single(x => x.GetString(WorldNpcManager.SiteKey, "") == "spawn");
+            var stall = TraderTests.SpawnStall();
             Assert.Equal(3600000L + 5000L, NpcMerchant.RespawnAtMilliseconds(5, 1800));
-            player.Move(stall.GetPosition() + new Vector3(0f, 0f, 3f));
-            Frames(3);
+            TraderTests.WalkToEddasStall();
             player.Attack(UnityEngine.Object.FindObjectsByType<MarketNpcCharacter>(FindObjectsSortMode.None).Single().gameObject, 1000f);
             Frames();
             Assert.False(WorldNpcManager.IsAliveAt(stall));

@@ -10,14 +10,19 @@ namespace Tests
     /// <summary>Edda, the regional trader: her sites, meeting her, selling, buying, hostility and respawn, and the setting.</summary>
     public class TraderTests : GameTest
     {
-        private static ZDO SpawnStall() { return WorldNpcManager.All("VM_NpcStall").Single(x => x.GetString(WorldNpcManager.SiteKey, "") == "spawn"); }
+        internal static ZDO SpawnStall() { return WorldNpcManager.All("VM_NpcStall").Single(x => x.GetString(WorldNpcManager.SiteKey, "") == "spawn"); }
 
-        /// <summary>Boots and walks to 3 m from the stall of the trader near the world spawn.</summary>
+        /// <summary>Walks to the given distance from the stall of the trader near the world spawn, and lets her objects be made.</summary>
+        internal static void WalkToEddasStall(float metres = 3f)
+        {
+            Player.m_localPlayer.Move(SpawnStall().GetPosition() + new Vector3(0f, 0f, metres));
+            Frames(3);
+        }
+
         private Player AtEddasStall()
         {
             var player = Boot();
-            player.Move(SpawnStall().GetPosition() + new Vector3(0f, 0f, 3f));
-            Frames(3);
+            WalkToEddasStall();
             return player;
         }
 
@@ -27,7 +32,7 @@ namespace Tests
         [Fact]
         public void SitesArePlannedOnceAndMadeWhenAPlayerComesNear()
         {
-            var player = Boot();
+            Boot();
             Assert.True(Said("Planned 20 regional trader sites for this world"));
             Assert.True(Said("Placed spawn-area trader at"));
             Assert.Equal(21, WorldNpcManager.All("VM_NpcStall").Count);
@@ -35,8 +40,7 @@ namespace Tests
             var temple = ZoneSystem.instance.GetLocationList().Single().m_position;
             Assert.InRange(Utils.DistanceXZ(SpawnStall().GetPosition(), temple), 120f, 800f);
             Assert.Empty(Object.FindObjectsByType<MarketNpcCharacter>(FindObjectsSortMode.None));
-            player.Move(SpawnStall().GetPosition() + new Vector3(0f, 0f, 3f));
-            Frames(3);
+            WalkToEddasStall();
             Assert.True(NearestStall().GetComponent<MarketStall>().IsNpc);
             Edda();
             Login("Ragnar");
@@ -57,8 +61,7 @@ namespace Tests
             Assert.Empty(Minimap.instance.m_pins);
             Click("✕");
             Frames();
-            player.Move(SpawnStall().GetPosition() + new Vector3(0f, 0f, 3f));
-            Frames(3);
+            WalkToEddasStall();
             Assert.Equal("Edda the Trader\n[<color=yellow><b>E</b></color>] Trade with Edda", NearestStall().GetComponent<MarketStall>().GetHoverText());
             Assert.Equal("Edda the Trader\n[<color=yellow><b>E</b></color>] Talk and trade", Edda().GetComponent<Character>().GetHoverText());
             var pin = Assert.Single(Minimap.instance.m_pins);
@@ -67,13 +70,11 @@ namespace Tests
             StandInGame.Run(50f);
             Assert.Contains(new[] { "Need supplies?", "I pay in coin", "Mind the roads." }, line => Said(line));
 
-            player.Move(SpawnStall().GetPosition() + new Vector3(0f, 0f, 10f));
-            Frames();
+            WalkToEddasStall(10f);
             Assert.True(Edda().GetComponent<MarketNpcCharacter>().Interact(player, false, false));
             Assert.False(Ui.IsOpen);
             Assert.Equal("[Message Center] Meet me at my stall to trade.", StandInGame.Output.Last());
-            player.Move(SpawnStall().GetPosition() + new Vector3(0f, 0f, 3f));
-            Frames();
+            WalkToEddasStall();
             Assert.True(Edda().GetComponent<MarketNpcCharacter>().Interact(player, false, false));
             Assert.Contains("SELL IN MEADOWS", Ui.Screen());
         }
@@ -154,13 +155,12 @@ namespace Tests
         {
             Directory.CreateDirectory(Path.Combine(Folder, "config"));
             File.WriteAllText(Path.Combine(Folder, "config", "dev.lanteto.valheimmarket.cfg"), "[NPC Merchant]\nEnabled = false\n");
-            var player = Boot();
+            Boot();
             Assert.False(MarketPlugin.EnableNpcMerchant.Value);
             Assert.Empty(WorldNpcManager.All("VM_NpcTrader"));
             MarketPlugin.EnableNpcMerchant.Value = true;
             StandInGame.Run(10f);
-            player.Move(SpawnStall().GetPosition() + new Vector3(0f, 0f, 3f));
-            Frames(3);
+            WalkToEddasStall();
             Edda();
 
             MarketPlugin.EnableNpcMerchant.Value = false;

@@ -128,7 +128,7 @@ namespace Example
                     var plugin = Chainloader.ManagerObject.GetComponent<BaseUnityPlugin>();
                     var entry = words.Length > 2 ? plugin.Config.Entries.FirstOrDefault(e => e.Key.Equals(words[1], StringComparison.OrdinalIgnoreCase)) : null;
                     if (entry == null) { Console.WriteLine("Usage: config KEY VALUE, with KEY one of " + string.Join(", ", plugin.Config.Entries.Select(e => e.Key))); break; }
-                    entry.SetSerializedValue(words[2]); Console.WriteLine(entry.Section + " / " + entry.Key + " = " + words[2]); break;
+                    entry.SetSerializedValue(words[2]); Console.WriteLine(entry.Section + " / " + entry.Key + " = " + entry.Serialized); break;
                 case "quit": StandInGame.Quit(); return false;
                 default: Console.WriteLine("Unknown command; type help"); break;
             }

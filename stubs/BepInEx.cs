@@ -67,8 +67,8 @@ namespace BepInEx.Configuration
         public string Key { get; internal set; }
         public string Description { get; internal set; }
         internal ConfigFile File;
-        internal abstract string Serialized { get; }
-        /// <summary>Sets the value from its text form and saves the file, as a change in game does.</summary>
+        public abstract string Serialized { get; }
+        /// <summary>Sets the value from its text form and saves the file, as a change in game does; a text that does not parse is ignored with a warning.</summary>
         public abstract void SetSerializedValue(string value);
     }
 
@@ -77,8 +77,13 @@ namespace BepInEx.Configuration
         private T value;
         public T Value { get { return value; } set { this.value = value; File.Save(); } }
         internal void Load(string text) { value = (T)Convert.ChangeType(text, typeof(T), System.Globalization.CultureInfo.InvariantCulture); }
-        internal override string Serialized { get { return Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture); } }
-        public override void SetSerializedValue(string text) { Load(text); File.Save(); }
+        public override string Serialized { get { return Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture); } }
+        public override void SetSerializedValue(string text)
+        {
+            try { Load(text); }
+            catch (FormatException) { new Logging.ManualLogSource("Config").LogWarning("\"" + text + "\" is not a valid " + typeof(T).Name + " for " + Section + " / " + Key + "; it keeps " + Serialized); return; }
+            File.Save();
+        }
     }
 
     /// <summary>A .cfg file of [Section] headers and "Key = value" lines.</summary>

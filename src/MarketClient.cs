@@ -35,8 +35,10 @@ namespace ValheimMarket {
    // Journals are kept per world and per character, so refunds never cross between saves.
    string key=ZNet.instance.GetWorldUID()+"_"+Player.m_localPlayer.GetPlayerID(); journalPath=Path.Combine(dir,key+".pending"); receiptPath=Path.Combine(dir,key+".receipts");
    // Every loaded entry gets LastSent set to -100, so the first Update after loading resends it at
-   // once. A count outside 0..1000 is treated as corruption.
-   try{ if(File.Exists(journalPath))using(var fs=File.OpenRead(journalPath))using(var r=new BinaryReader(fs)){int c=r.ReadInt32(); if(c<0||c>1000)throw new InvalidDataException("Invalid pending actions");for(int i=0;i<c;i++){var p=new Pending{Id=MarketCodec.ReadGuid(r),RefundOnly=r.ReadBoolean(),Refund=r.ReadBoolean()?ItemBlob.Read(r):null,Request=r.ReadBytes(r.ReadInt32()),LastSent=-100};pending[p.Id]=p;}}
+   // once. A count outside 0..1000 is treated as corruption, and a damaged journal is moved to
+   // .damaged so that no save overwrites it; the receipts are still read.
+   try{ if(File.Exists(journalPath))using(var fs=File.OpenRead(journalPath))using(var r=new BinaryReader(fs)){int c=r.ReadInt32(); if(c<0||c>1000)throw new InvalidDataException("Invalid pending actions");for(int i=0;i<c;i++){int n=0;var p=new Pending{Id=MarketCodec.ReadGuid(r),RefundOnly=r.ReadBoolean(),Refund=r.ReadBoolean()?ItemBlob.Read(r):null,Request=r.ReadBytes(n=r.ReadInt32()),LastSent=-100};if(p.Request.Length!=n)throw new EndOfStreamException();pending[p.Id]=p;}}
+   }catch(Exception e){MarketPlugin.Instance.Log.LogError("Market client journal could not be read: "+e);File.Move(journalPath,journalPath+".damaged",true);}try{
    if(File.Exists(receiptPath))using(var fs=File.OpenRead(receiptPath))using(var r=new BinaryReader(fs)){int c=r.ReadInt32(); if(c<0||c>100000)throw new InvalidDataException("Invalid receipts");for(int i=0;i<c;i++)receivedClaims.Add(MarketCodec.ReadGuid(r));}
    }catch(Exception e){MarketPlugin.Instance.Log.LogError("Market client journal could not be read: "+e);}loaded=true;
   }

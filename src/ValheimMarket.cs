@@ -133,7 +133,7 @@ namespace ValheimMarket
                     completed = true; SendResult(sender, requestId, true, result); GrantClaims(sender, shopOwner, actor); SendSnapshot(sender, shopOwner);
                 }
             } catch (Exception ex) {
-                if (!completed && (ex is System.IO.IOException || ex is UnauthorizedAccessException)) failed = true;
+                if (!completed && ((ex is System.IO.IOException && !(ex is System.IO.EndOfStreamException)) || ex is UnauthorizedAccessException)) failed = true;
                 MarketPlugin.Instance.Log.LogWarning("Market request failed: " + ex.Message);
                 if (!completed) SendResult(sender, requestId, false, ex.Message);
             }

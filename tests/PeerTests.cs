@@ -147,6 +147,9 @@ namespace Tests
             Open(); Click("Offers");
             Assert.Contains("Ulf offers ×5 for Wood", Ui.Screen());
 
+            var buy = Request(Guid.NewGuid(), MarketAction.Buy, stall, ragnar.GetPlayerID(), listing, 25, null);
+            ZRoutedRpc.instance.Deliver(UlfUid, Rpc, Chunk(buy.Take(buy.Length - 1).ToArray()));
+            Assert.StartsWith("refused: Unable to read beyond the end", Result(UlfUid));
             ulf.m_refPos = stall.transform.position + new Vector3(9f, 0f, 0f);
             ZRoutedRpc.instance.Deliver(UlfUid, Rpc, Chunk(Request(Guid.NewGuid(), MarketAction.Buy, stall, ragnar.GetPlayerID(), listing, 25, null)));
             Assert.Equal("refused: Move closer to the market stall", Result(UlfUid));
@@ -173,15 +176,20 @@ namespace Tests
         [Fact]
         public void AnUnreadableJournalIsReportedAndNothingIsResent()
         {
-            RagnarJoinsAsClient();
+            var stall = RagnarJoinsAsClient();
+            MarketPlugin.Client.Submit(MarketAction.CreateListing, stall.Id, stall.OwnerId, Guid.Empty, 25, Item("Wood"), 10);
             var journal = Path.Combine(Folder, "config", "ValheimMarket", ZNet.WorldUID + "_" + Player.m_localPlayer.GetPlayerID() + ".pending");
-            StandInGame.Leave();
-            File.WriteAllBytes(journal, BitConverter.GetBytes(1001));
-            StandInGame.Join("Ragnar", false);
-            ZNet.instance.GetPeers().Add(new ZNetPeer { m_uid = ServerUid });
-            Frames();
-            Assert.Contains(StandInGame.Output, x => x.Contains("Market client journal could not be read"));
-            Assert.Empty(ZRoutedRpc.instance.Outbox);
+            foreach (var damaged in new[] { BitConverter.GetBytes(1001), File.ReadAllBytes(journal)[..^1] })
+            {
+                StandInGame.Leave();
+                File.WriteAllBytes(journal, damaged);
+                StandInGame.Output.Clear();
+                StandInGame.Join("Ragnar", false);
+                ZNet.instance.GetPeers().Add(new ZNetPeer { m_uid = ServerUid });
+                Frames();
+                Assert.Contains(StandInGame.Output, x => x.Contains("Market client journal could not be read"));
+                Assert.Empty(ZRoutedRpc.instance.Outbox);
+            }
         }
 
         [Fact]

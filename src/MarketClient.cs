@@ -37,7 +37,7 @@ namespace ValheimMarket {
    // Every loaded entry gets LastSent set to -100, so the first Update after loading resends it at
    // once. A count outside 0..1000 is treated as corruption, and a damaged journal is moved to
    // .damaged so that no save overwrites it; the receipts are still read.
-   try{ if(File.Exists(journalPath))using(var fs=File.OpenRead(journalPath))using(var r=new BinaryReader(fs)){int c=r.ReadInt32(); if(c<0||c>1000)throw new InvalidDataException("Invalid pending actions");for(int i=0;i<c;i++){int n=0;var p=new Pending{Id=MarketCodec.ReadGuid(r),RefundOnly=r.ReadBoolean(),Refund=r.ReadBoolean()?ItemBlob.Read(r):null,Request=r.ReadBytes(n=r.ReadInt32()),LastSent=-100};if(p.Request.Length!=n)throw new EndOfStreamException();pending[p.Id]=p;}}
+   try{ if(File.Exists(journalPath))using(var fs=File.OpenRead(journalPath))using(var r=new BinaryReader(fs)){int c=r.ReadInt32(); if(c<0||c>1000)throw new InvalidDataException("Invalid pending actions");for(int i=0;i<c;i++){var p=new Pending{Id=MarketCodec.ReadGuid(r),RefundOnly=r.ReadBoolean(),Refund=r.ReadBoolean()?ItemBlob.Read(r):null,Request=MarketCodec.ReadBytes(r,r.ReadInt32()),LastSent=-100};pending[p.Id]=p;}}
    }catch(Exception e){MarketPlugin.Instance.Log.LogError("Market client journal could not be read: "+e);File.Move(journalPath,journalPath+".damaged",true);}try{
    if(File.Exists(receiptPath))using(var fs=File.OpenRead(receiptPath))using(var r=new BinaryReader(fs)){int c=r.ReadInt32(); if(c<0||c>100000)throw new InvalidDataException("Invalid receipts");for(int i=0;i<c;i++)receivedClaims.Add(MarketCodec.ReadGuid(r));}
    }catch(Exception e){MarketPlugin.Instance.Log.LogError("Market client journal could not be read: "+e);}loaded=true;
@@ -160,7 +160,8 @@ namespace ValheimMarket {
   /// ReadBytes returns fewer bytes at the end of the stream instead of throwing, so a short read is
   /// turned into an exception here.
   /// </summary>
-  internal static Guid ReadGuid(BinaryReader r){var b=r.ReadBytes(16);if(b.Length!=16)throw new EndOfStreamException();return new Guid(b);}
+  internal static byte[] ReadBytes(BinaryReader r,int count){var b=r.ReadBytes(count);if(b.Length!=count)throw new EndOfStreamException();return b;}
+  internal static Guid ReadGuid(BinaryReader r)=>new Guid(ReadBytes(r,16));
   internal static void WriteList<T>(BinaryWriter w,List<T> list,Action<BinaryWriter,T> write){w.Write(list.Count);foreach(T item in list)write(w,item);}
   /// <summary>
   /// A count outside 0..10000 is rejected before any allocation.

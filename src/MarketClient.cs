@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using BepInEx;
 using UnityEngine;
-using Object = UnityEngine.Object;
 namespace ValheimMarket {
  sealed class MarketClient {
   readonly Dictionary<Guid,Pending> pending=new Dictionary<Guid,Pending>();

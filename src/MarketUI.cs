@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.EventSystems;
@@ -263,7 +262,7 @@ namespace ValheimMarket
             string npcState=trades?region.Greeting:snapshot.NpcHostileHere&&nearRegion?"Edda is hostile and refuses to trade. Collect remains open.":nearRegion?snapshot.NpcRespawnDays>0?"Edda returns in "+snapshot.NpcRespawnDays.ToString("0.0")+" in-game days. Collect remains open.":"Edda is away. Collect remains open.":string.Format("Visit {0} near {1:0}, {2:0} to trade.",region.Label,npc.NearestStall.x,npc.NearestStall.z);
             var selling=Box(body,"Sell to Edda",0,0,586,500);Text(selling,"SELL IN "+region.Label.ToUpperInvariant(),18,10,540,40,25,Gold,titleFont);Text(selling,npcState,18,48,545,32,17,Cream);
             RectTransform raw;Scroll(selling,14,88,558,396,out raw);int rawY=0;
-            foreach(var item in ((Humanoid)Player.m_localPlayer).GetInventory().GetAllItems().Where(x=>!x.m_equipped).ToList()){
+            foreach(var item in Player.m_localPlayer.GetInventory().GetAllItems().Where(x=>!x.m_equipped).ToList()){
                 string prefabName=item.m_dropPrefab==null?null:Utils.GetPrefabName(item.m_dropPrefab);
                 var rule=prefabName==null?null:NpcMerchant.BuyRuleFor(prefabName,selectedOwner);
                 if(rule==null)continue;
@@ -293,7 +292,7 @@ namespace ValheimMarket
             Text(shopPanel,region.Label.ToUpperInvariant()+" WARES",18,10,390,40,25,Gold,titleFont);Button(shopPanel,"Refresh",443,13,126,34,Refresh);
             var coinPrefab=ObjectDB.instance?.GetItemPrefab("Coins")?.GetComponent<ItemDrop>();
             // Shows 0 coins when the coin prefab cannot be resolved.
-            int coinCount=coinPrefab==null?0:((Humanoid)Player.m_localPlayer).GetInventory().CountItems(coinPrefab.m_itemData.m_shared.m_name);
+            int coinCount=coinPrefab==null?0:Player.m_localPlayer.GetInventory().CountItems(coinPrefab.m_itemData.m_shared.m_name);
             Text(shopPanel,coinCount+" coins • stock changes each in-game day",18,48,535,32,17,Cream);
             RectTransform goods;Scroll(shopPanel,14,88,560,342,out goods);int goodsY=0;
             foreach(var listing in snapshot.Listings){
@@ -325,7 +324,7 @@ namespace ValheimMarket
             var post=Box(body,"Post a listing",0,0,560,500);Text(post,"POST AN ITEM",18,10,500,40,25,Gold,titleFont);Text(post,"Select an unequipped item",18,50,500,30,17,Cream);
             RectTransform inventory;Scroll(post,16,83,528,250,out inventory);
             int invY=0;
-            foreach(var item in ((Humanoid)Player.m_localPlayer).GetInventory().GetAllItems().Where(x=>!x.m_equipped).ToList()){
+            foreach(var item in Player.m_localPlayer.GetInventory().GetAllItems().Where(x=>!x.m_equipped).ToList()){
                 var captured=item;
                 Button(inventory,(item==selectedItem?"▶ ":"")+Localization.instance.Localize(item.m_shared.m_name)+" ×"+item.m_stack,2,invY,502,38,delegate{selectedItem=captured;Rebuild();});
                 invY+=43;
@@ -381,7 +380,7 @@ namespace ValheimMarket
             listings.sizeDelta=new Vector2(0,Math.Max(listingIndex,115));
             Text(make,"Offer from your inventory",18,222,410,28,17,Cream);
             RectTransform own;Scroll(make,16,255,430,140,out own);int ownY=0;
-            foreach(var item in ((Humanoid)Player.m_localPlayer).GetInventory().GetAllItems().Where(x=>!x.m_equipped).ToList()){var captured=item;Button(own,(item==selectedItem?"▶ ":"")+Localization.instance.Localize(item.m_shared.m_name)+" ×"+item.m_stack,2,ownY,406,32,delegate{selectedItem=captured;Rebuild();});ownY+=36;}
+            foreach(var item in Player.m_localPlayer.GetInventory().GetAllItems().Where(x=>!x.m_equipped).ToList()){var captured=item;Button(own,(item==selectedItem?"▶ ":"")+Localization.instance.Localize(item.m_shared.m_name)+" ×"+item.m_stack,2,ownY,406,32,delegate{selectedItem=captured;Rebuild();});ownY+=36;}
             own.sizeDelta=new Vector2(0,Math.Max(ownY,140));
             Text(make,"Quantity",18,407,95,30,17,Cream);quantityField=Input(make,"1",116,407,80,30,"1",null);
             Button(make,"Send offer",212,403,226,48,delegate{Execute(delegate{if(selectedOfferListing==Guid.Empty||selectedItem==null)throw new InvalidOperationException("Choose a listing and an item");int qty;if(!int.TryParse(quantityField.text,out qty))throw new InvalidOperationException("Enter a valid quantity");MarketPlugin.Client.Submit(MarketAction.MakeOffer,stall.Id,selectedOwner,selectedOfferListing,0,selectedItem,qty);selectedItem=null;});});

@@ -97,14 +97,14 @@ namespace ValheimMarket
             var region = ForOwner(owner); if (region == null) return new List<Listing>();
             // Seeded from world, day and owner so every client gets the same rotation for a given
             // day, and a new one the next day.
-            var random = new Random((int)((worldId ^ (worldId >> 32))) ^ gameDay * 397 ^ (int)owner * 7919);
+            var random = new Random((int)(worldId ^ (worldId >> 32)) ^ gameDay * 397 ^ (int)owner * 7919);
             // Shuffles the available seeds and keeps at most 3, then at most 2 ores; Meadows has
             // no ores, so it lists seeds only.
             var seeds = region.Seeds.Select(FindWare).Where(Available).OrderBy(x => random.Next()).Take(3);
             var ores = region.Ores.Select(FindWare).Where(Available).OrderBy(x => random.Next()).Take(2);
             // Ids come from StockId, so a listing keeps the same id for that world, day, owner and
             // item.
-            return seeds.Concat(ores).ToList().Select(x => new Listing { Id = StockId(worldId, gameDay, owner, x.Prefab), Seller = owner, SellerName = ShopName(owner), Item = NewItem(x.Prefab, x.Amount), GoldPrice = x.Price }).ToList();
+            return seeds.Concat(ores).Select(x => new Listing { Id = StockId(worldId, gameDay, owner, x.Prefab), Seller = owner, SellerName = ShopName(owner), Item = NewItem(x.Prefab, x.Amount), GoldPrice = x.Price }).ToList();
         }
         static StockRule FindWare(string prefab) => Wares.FirstOrDefault(x => x.Prefab == prefab);
         /// <summary>

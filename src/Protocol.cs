@@ -1,5 +1,3 @@
-using ValheimMarket;
-
 namespace ValheimMarket
 {
     /// <summary>

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
@@ -336,20 +335,20 @@ namespace ValheimMarket
             // Works only for the local player, and only on a press, not a hold.
             if (hold || user != Player.m_localPlayer || view?.GetZDO() == null) return false;
             string site = view.GetZDO().GetString(WorldNpcManager.SiteKey, "");
-            if (site.Length == 0) { ((Character)user).Message(MessageHud.MessageType.Center, "The trader is preparing her stall.", 0); return true; }
+            if (site.Length == 0) { user.Message(MessageHud.MessageType.Center, "The trader is preparing her stall.", 0); return true; }
             // Finds the nearest loaded NPC stall with the same site id; the player must be within
             // 8 units of it.
             var stall = UnityEngine.Object.FindObjectsByType<MarketStall>(FindObjectsSortMode.None)
                 .Where(x => x.IsNpc && x.Id != ZDOID.None && x.GetComponent<ZNetView>()?.GetZDO()?.GetString(WorldNpcManager.SiteKey, "") == site)
                 .OrderBy(x => Vector3.Distance(x.transform.position, transform.position)).FirstOrDefault();
             if (stall == null || Vector3.Distance(user.transform.position, stall.transform.position) > 8f)
-            { ((Character)user).Message(MessageHud.MessageType.Center, "Meet me at my stall to trade.", 0); return true; }
+            { user.Message(MessageHud.MessageType.Center, "Meet me at my stall to trade.", 0); return true; }
             var region = NpcMerchant.ForOwner(stall.ShopId);
             // An aggravated trader refuses to trade but still counts as handled, so no other
             // interaction runs.
             if (GetComponent<BaseAI>()?.IsAggravated() ?? false)
             {
-                ((Character)user).Message(MessageHud.MessageType.Center, "Edda refuses to trade after your attack.", 0);
+                user.Message(MessageHud.MessageType.Center, "Edda refuses to trade after your attack.", 0);
                 return true;
             }
             if (Time.time >= nextTalk) Say(region?.Greeting ?? "Welcome to my stall.", 4f);
@@ -364,9 +363,9 @@ namespace ValheimMarket
             // The cooldown also gates greetings and damage lines; OnDeath passes 0 so the cooldown
             // is cleared.
             nextTalk = Time.time + cooldown;
-            if (talker != null) talker.Say(global::Talker.Type.Normal, line);
+            if (talker != null) talker.Say(Talker.Type.Normal, line);
             else if (Player.m_localPlayer && Vector3.Distance(Player.m_localPlayer.transform.position, transform.position) < 12f)
-                ((Character)Player.m_localPlayer).Message(MessageHud.MessageType.Center, line, 0);
+                Player.m_localPlayer.Message(MessageHud.MessageType.Center, line, 0);
         }
     }
 }

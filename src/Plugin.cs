@@ -9,7 +9,7 @@ using UnityEngine;
 
 namespace ValheimMarket
 {
-    [BepInPlugin("dev.lanteto.valheimmarket", "Valheim Marketplace", "1.1.3")]
+    [BepInPlugin("dev.lanteto.valheimmarket", "Valheim Marketplace", MarketVersion.Value)]
     public sealed class MarketPlugin : BaseUnityPlugin
     {
         internal const string StallPrefab = "VM_MarketStall";
@@ -127,7 +127,7 @@ namespace ValheimMarket
                 .FirstOrDefault(x => x != null);
             if (template == null) { Instance.Logger.LogError("Could not find a Dverger character for the regional trader"); return; }
             var npc = UnityEngine.Object.Instantiate(template, holder); npc.name = NpcCharacterPrefabName; npc.SetActive(true);
-            var character = npc.GetComponent<Character>(); character.m_name = "Edda the Trader"; character.m_faction = Character.Faction.Dverger;
+            var character = npc.GetComponent<Character>(); character.m_name = NpcMerchant.Name; character.m_faction = Character.Faction.Dverger;
             // An empty defeat key and m_boss false keep a kill from setting world progression
             // keys.
             character.m_health = 550f; character.m_group = "VM_NpcTraders"; character.m_boss = false; character.m_defeatSetGlobalKey = "";
@@ -352,7 +352,7 @@ namespace ValheimMarket
         /// "vm_npc_biome"; when that is 0 or absent it falls back to the biome under the stall's
         /// position, and to 0 when there is no WorldGenerator. Player stalls use the builder's id.
         /// </summary>
-        internal long ShopId { get { return IsNpc ? NpcMerchant.OwnerForBiome(view?.GetZDO()?.GetInt("vm_npc_biome", 0) is int b && b != 0 ? b : (WorldGenerator.instance == null ? 0 : (int)WorldGenerator.instance.GetBiome(transform.position))) : OwnerId; } }
+        internal long ShopId { get { return IsNpc ? NpcMerchant.OwnerForBiome(view?.GetZDO()?.GetInt(WorldNpcManager.BiomeKey, 0) is int b && b != 0 ? b : (WorldGenerator.instance == null ? 0 : (int)WorldGenerator.instance.GetBiome(transform.position))) : OwnerId; } }
         internal ZDOID Id { get { return view == null || view.GetZDO() == null ? ZDOID.None : view.GetZDO().m_uid; } }
 
         private void Awake()
@@ -372,9 +372,9 @@ namespace ValheimMarket
             NpcMapPins.Discover(transform.position, ShopId);
         }
 
-        public string GetHoverName() { return IsNpc ? "Edda the Trader" : "Market Stall"; }
+        public string GetHoverName() { return IsNpc ? NpcMerchant.Name : "Market Stall"; }
         public float GetHoverOffset() { return 0f; }
-        public string GetHoverText() { return Localization.instance.Localize((IsNpc ? "Edda the Trader" : "Market Stall") + "\n[<color=yellow><b>$KEY_Use</b></color>] " + (IsNpc ? "Trade with Edda" : "Open market")); }
+        public string GetHoverText() { return Localization.instance.Localize((IsNpc ? NpcMerchant.Name : "Market Stall") + "\n[<color=yellow><b>$KEY_Use</b></color>] " + (IsNpc ? "Trade with Edda" : "Open market")); }
 
         public bool Interact(Humanoid user, bool hold, bool alt)
         {

@@ -77,10 +77,10 @@ namespace ValheimMarket
             EnsureMapSites();
             EnsureSpawnSite();
 
-            var stalls = All("VM_NpcStall");
+            var stalls = All(MarketPlugin.NpcStallPrefab);
             // Sites that already have a living trader. Spawns in this pass are added too, so the
             // same site is never spawned twice in one tick.
-            var sites  = new HashSet<string>(All("VM_NpcTrader").Where(IsAlive).Select(x => x.GetString(SiteKey, "")).Where(x => x.Length > 0));
+            var sites  = new HashSet<string>(All(MarketPlugin.NpcCharacterPrefabName).Where(IsAlive).Select(x => x.GetString(SiteKey, "")).Where(x => x.Length > 0));
             var players = PlayerPositions();
             foreach (ZDO stall in stalls)
             {
@@ -121,14 +121,14 @@ namespace ValheimMarket
             // Runs once per manager. Planning is deterministic from worldId, so ids that already
             // exist are skipped and restarts do not duplicate stalls.
             if (sitesPlanned) return;
-            var existing = new HashSet<string>(All("VM_NpcStall").Select(x => x.GetString(SiteKey, "")));
+            var existing = new HashSet<string>(All(MarketPlugin.NpcStallPrefab).Select(x => x.GetString(SiteKey, "")));
             var sites = NpcSitePlanner.Plan(worldId, Suitable);
             foreach (NpcSitePlanner.Site site in sites)
             {
                 string id = "map:" + site.Index;
                 if (!existing.Contains(id)) CreateSite(site, id);
             }
-            if (sites.Count < 20) MarketPlugin.Instance.Log.LogWarning($"Only {sites.Count} suitable trader sites found in this world");
+            if (sites.Count < NpcSitePlanner.TargetCount) MarketPlugin.Instance.Log.LogWarning($"Only {sites.Count} suitable trader sites found in this world");
             else MarketPlugin.Instance.Log.LogInfo($"Planned {sites.Count} regional trader sites for this world");
             sitesPlanned = true;
         }
@@ -138,7 +138,7 @@ namespace ValheimMarket
             // Needs generated locations to find StartTemple. Once a "spawn" stall exists, no
             // further searching happens.
             if (spawnSitePlanned || !ZoneSystem.instance.LocationsGenerated || Time.realtimeSinceStartup < nextSpawnSiteRetry) return;
-            if (All("VM_NpcStall").Any(x => x.GetString(SiteKey, "") == "spawn")) { spawnSitePlanned = true; return; }
+            if (All(MarketPlugin.NpcStallPrefab).Any(x => x.GetString(SiteKey, "") == "spawn")) { spawnSitePlanned = true; return; }
             // If there is no StartTemple, FirstOrDefault gives the zero vector, so the search
             // centers on the world origin.
             Vector3 spawn = ZoneSystem.instance.GetLocationList()
@@ -235,11 +235,11 @@ namespace ValheimMarket
 
         static void DespawnDisabled()
         {
-            var traders = All("VM_NpcTrader");
+            var traders = All(MarketPlugin.NpcCharacterPrefabName);
             // Only stalls that had a living trader are reset, so they spawn without delay once
             // traders are enabled again.
             var sites = new HashSet<string>(traders.Where(IsAlive).Select(x => x.GetString(SiteKey, "")));
-            foreach (ZDO stall in All("VM_NpcStall"))
+            foreach (ZDO stall in All(MarketPlugin.NpcStallPrefab))
                 if (sites.Contains(stall.GetString(SiteKey, "")))
                 { stall.Set(SpawnedKey, false); stall.Set(RespawnKey, 0L); }
             foreach (ZDO zdo in traders)
@@ -257,13 +257,13 @@ namespace ValheimMarket
         {
             if (stall == null || !stall.GetBool(SpawnedKey, false)) return false;
             string site = stall.GetString(SiteKey, "");
-            return site.Length > 0 && All("VM_NpcTrader").Any(x => x.GetString(SiteKey, "") == site && IsAlive(x));
+            return site.Length > 0 && All(MarketPlugin.NpcCharacterPrefabName).Any(x => x.GetString(SiteKey, "") == site && IsAlive(x));
         }
         internal static bool IsHostileAt(ZDO stall)
         {
             if (stall == null) return false;
             string site = stall.GetString(SiteKey, "");
-            return All("VM_NpcTrader").Any(x => x.GetString(SiteKey, "") == site && IsAlive(x) && x.GetBool(ZDOVars.s_aggravated, false));
+            return All(MarketPlugin.NpcCharacterPrefabName).Any(x => x.GetString(SiteKey, "") == site && IsAlive(x) && x.GetBool(ZDOVars.s_aggravated, false));
         }
         /// <summary>
         /// A missing health value counts as alive.
@@ -356,7 +356,7 @@ namespace ValheimMarket
             MarketPlugin.UI.Open(stall); return true;
         }
         public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
-        internal string HoverText() => Localization.instance.Localize("Edda the Trader\n[<color=yellow><b>$KEY_Use</b></color>] Talk and trade");
+        internal string HoverText() => Localization.instance.Localize(NpcMerchant.Name + "\n[<color=yellow><b>$KEY_Use</b></color>] Talk and trade");
 
         void Say(string line, float cooldown)
         {

@@ -70,7 +70,7 @@ namespace ValheimMarket
                 using (System.IO.MemoryStream stream = new System.IO.MemoryStream(data))
                 using (System.IO.BinaryReader r = new System.IO.BinaryReader(stream)) {
                     WireKind kind = (WireKind)r.ReadByte(); int version = r.ReadInt32(); if (kind == WireKind.Request) requestId = MarketCodec.ReadGuid(r);
-                    if (version != 3) throw new System.IO.InvalidDataException("Incompatible market mod version");
+                    if (version != MarketCodec.Protocol) throw new System.IO.InvalidDataException("Incompatible market mod version");
                     if (store == null || failed) { if (kind == WireKind.Request) SendResult(sender, requestId, false, "Market save is unavailable"); return; }
                     if (kind == WireKind.ClaimAck) {
                         Guid ack = MarketCodec.ReadGuid(r); long recipient = MarketPlugin.PlayerIdForSender(sender);
@@ -87,7 +87,7 @@ namespace ValheimMarket
                     int amount = r.ReadInt32(); ItemBlob blob = r.ReadBoolean() ? ItemBlob.Read(r) : null;
                     long actor = MarketPlugin.PlayerIdForSender(sender); if (actor == 0) throw new System.IO.InvalidDataException("Player is not ready");
                     ZDO station = RequireNearbyStall(sender, stallZdo);
-                    bool isNpcStall = station.GetPrefab() == "VM_NpcStall".GetStableHashCode();
+                    bool isNpcStall = station.GetPrefab() == MarketPlugin.NpcStallPrefab.GetStableHashCode();
                     long shopOwner = isNpcStall ? WorldNpcManager.ShopFor(station) : station.GetLong(ZDOVars.s_creator, 0);
                     if (isNpcStall && shopOwner == 0) throw new System.IO.InvalidDataException("This trader is still preparing the stall");
                     if (isNpcStall && !MarketPlugin.EnableNpcMerchant.Value && action != MarketAction.Snapshot && action != MarketAction.Collect) throw new System.IO.InvalidDataException("NPC merchant is disabled on this server");
@@ -143,7 +143,7 @@ namespace ValheimMarket
         private ZDO RequireNearbyStall(long sender, ZDOID id)
         {
             ZDO zdo = ZDOMan.instance?.GetZDO(id);
-            if (zdo == null || !zdo.IsValid() || (zdo.GetPrefab() != "VM_MarketStall".GetStableHashCode() && zdo.GetPrefab() != "VM_NpcStall".GetStableHashCode())) throw new System.IO.InvalidDataException("Market stall is unavailable");
+            if (zdo == null || !zdo.IsValid() || (zdo.GetPrefab() != MarketPlugin.StallPrefab.GetStableHashCode() && zdo.GetPrefab() != MarketPlugin.NpcStallPrefab.GetStableHashCode())) throw new System.IO.InvalidDataException("Market stall is unavailable");
             Vector3 playerPosition;
             if (sender == ZNet.GetUID()) {
                 if (Player.m_localPlayer == null) throw new System.IO.InvalidDataException("Player is not ready");
@@ -159,7 +159,7 @@ namespace ValheimMarket
 
         private System.Collections.Generic.List<ZDO> AllStalls()
         {
-            System.Collections.Generic.List<ZDO> stalls = WorldNpcManager.All("VM_MarketStall"); stalls.AddRange(WorldNpcManager.All("VM_NpcStall")); return stalls;
+            System.Collections.Generic.List<ZDO> stalls = WorldNpcManager.All(MarketPlugin.StallPrefab); stalls.AddRange(WorldNpcManager.All(MarketPlugin.NpcStallPrefab)); return stalls;
         }
 
         private void GrantClaims(long peer, long shopOwner, long recipient)
@@ -170,7 +170,7 @@ namespace ValheimMarket
         private void SendClaimGrant(long peer, Claim claim)
         {
             claimGrants[claim.Id] = peer;
-            MarketTransport.Send(peer, MarketCodec.Encode(w => { w.Write((byte)WireKind.ClaimGrant); w.Write(3); MarketCodec.WriteGuid(w, claim.Id); claim.Item.Write(w); }));
+            MarketTransport.Send(peer, MarketCodec.Encode(w => { w.Write((byte)WireKind.ClaimGrant); w.Write(MarketCodec.Protocol); MarketCodec.WriteGuid(w, claim.Id); claim.Item.Write(w); }));
         }
 
         private void SendSnapshot(long peer, long selectedOwner)
@@ -178,37 +178,37 @@ namespace ValheimMarket
             System.Collections.Generic.List<ZDO> stalls = AllStalls(); long actor = MarketPlugin.PlayerIdForSender(peer);
             Vector3 position = peer == ZNet.GetUID() && Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : ZNet.instance.GetPeer(peer)?.m_refPos ?? Vector3.zero;
             MarketSnapshot snapshot = new MarketSnapshot { ShopOwner = selectedOwner, NpcEnabled = MarketPlugin.EnableNpcMerchant.Value };
-            System.Collections.Generic.List<ZDO> npcStalls = stalls.Where(x => x.GetPrefab() == "VM_NpcStall".GetStableHashCode()).ToList();
-            var livingSites = new System.Collections.Generic.HashSet<string>(WorldNpcManager.All("VM_NpcTrader").Where(x => x.GetFloat(ZDOVars.s_health, 1f) > 0).Select(x => x.GetString("vm_npc_site", "")));
+            System.Collections.Generic.List<ZDO> npcStalls = stalls.Where(x => x.GetPrefab() == MarketPlugin.NpcStallPrefab.GetStableHashCode()).ToList();
+            var livingSites = new System.Collections.Generic.HashSet<string>(WorldNpcManager.All(MarketPlugin.NpcCharacterPrefabName).Where(x => x.GetFloat(ZDOVars.s_health, 1f) > 0).Select(x => x.GetString(WorldNpcManager.SiteKey, "")));
             if (npcStalls.Count > 0) {
                 foreach (var group in npcStalls.GroupBy(WorldNpcManager.ShopFor).Where(x => NpcMerchant.IsOwner(x.Key))) {
-                    ZDO representative = group.OrderBy(x => livingSites.Contains(x.GetString("vm_npc_site", "")) ? 0 : 1).ThenBy(x => Vector3.Distance(position, x.GetPosition())).First();
-                    bool permanentShopIsAvailable = snapshot.NpcEnabled && group.Any(x => livingSites.Contains(x.GetString("vm_npc_site", "")));
+                    ZDO representative = group.OrderBy(x => livingSites.Contains(x.GetString(WorldNpcManager.SiteKey, "")) ? 0 : 1).ThenBy(x => Vector3.Distance(position, x.GetPosition())).First();
+                    bool permanentShopIsAvailable = snapshot.NpcEnabled && group.Any(x => livingSites.Contains(x.GetString(WorldNpcManager.SiteKey, "")));
                     snapshot.Shops.Add(new ShopSummary { Owner = group.Key, Name = NpcMerchant.ShopName(group.Key), Listings = permanentShopIsAvailable ? NpcMerchant.Stock(worldId, WorldNpcManager.GameDay, group.Key).Count : 0, NearestStall = representative.GetPosition() });
                 }
                 ZDO selectedNpc = npcStalls.Where(x => WorldNpcManager.ShopFor(x) == selectedOwner && Vector3.Distance(position, x.GetPosition()) < 9f).OrderBy(x => Vector3.Distance(position, x.GetPosition())).FirstOrDefault();
                 if (selectedNpc != null) {
-                    snapshot.NpcHereAlive = snapshot.NpcEnabled && livingSites.Contains(selectedNpc.GetString("vm_npc_site", ""));
+                    snapshot.NpcHereAlive = snapshot.NpcEnabled && livingSites.Contains(selectedNpc.GetString(WorldNpcManager.SiteKey, ""));
                     snapshot.NpcHostileHere = snapshot.NpcHereAlive && WorldNpcManager.IsHostileAt(selectedNpc);
                     snapshot.NpcRespawnDays = WorldNpcManager.DaysUntilReturn(selectedNpc);
                 }
             }
-            foreach (var group in stalls.Where(x => x.GetPrefab() == "VM_MarketStall".GetStableHashCode()).GroupBy(x => x.GetLong(ZDOVars.s_creator, 0)).Where(x => x.Key != 0)) {
+            foreach (var group in stalls.Where(x => x.GetPrefab() == MarketPlugin.StallPrefab.GetStableHashCode()).GroupBy(x => x.GetLong(ZDOVars.s_creator, 0)).Where(x => x.Key != 0)) {
                 ZDO representative = group.OrderBy(x => Vector3.Distance(position, x.GetPosition())).First();
                 Listing seller = store.Listings.FirstOrDefault(x => x.Active && x.Seller == group.Key);
                 snapshot.Shops.Add(new ShopSummary { Owner = group.Key, Name = seller?.SellerName ?? (group.Key == actor ? "Your shop" : "Viking " + group.Key), Listings = store.Listings.Count(x => x.Active && x.Seller == group.Key), NearestStall = representative.GetPosition() });
             }
             if (snapshot.Shops.Any(x => x.Owner == selectedOwner)) {
-                if (NpcMerchant.IsOwner(selectedOwner)) { if (snapshot.NpcEnabled && npcStalls.Any(x => WorldNpcManager.ShopFor(x) == selectedOwner && livingSites.Contains(x.GetString("vm_npc_site", "")))) snapshot.Listings.AddRange(NpcMerchant.Stock(worldId, WorldNpcManager.GameDay, selectedOwner)); } else snapshot.Listings.AddRange(store.Listings.Where(x => x.Active && x.Seller == selectedOwner));
+                if (NpcMerchant.IsOwner(selectedOwner)) { if (snapshot.NpcEnabled && npcStalls.Any(x => WorldNpcManager.ShopFor(x) == selectedOwner && livingSites.Contains(x.GetString(WorldNpcManager.SiteKey, "")))) snapshot.Listings.AddRange(NpcMerchant.Stock(worldId, WorldNpcManager.GameDay, selectedOwner)); } else snapshot.Listings.AddRange(store.Listings.Where(x => x.Active && x.Seller == selectedOwner));
                 snapshot.Offers.AddRange(store.Offers.Where(x => x.Active && x.Seller == selectedOwner && (x.Buyer == actor || x.Seller == actor)));
             }
             snapshot.Claims.AddRange(store.Claims.Where(x => !x.Collected && x.ShopOwner == selectedOwner && x.Recipient == actor));
-            MarketTransport.Send(peer, MarketCodec.Encode(w => { w.Write((byte)WireKind.Snapshot); w.Write(3); snapshot.Write(w); }));
+            MarketTransport.Send(peer, MarketCodec.Encode(w => { w.Write((byte)WireKind.Snapshot); w.Write(MarketCodec.Protocol); snapshot.Write(w); }));
         }
 
         private static void SendResult(long peer, Guid requestId, bool ok, string message)
         {
-            MarketTransport.Send(peer, MarketCodec.Encode(w => { w.Write((byte)WireKind.Result); w.Write(3); MarketCodec.WriteGuid(w, requestId); w.Write(ok); w.Write(message ?? ""); }));
+            MarketTransport.Send(peer, MarketCodec.Encode(w => { w.Write((byte)WireKind.Result); w.Write(MarketCodec.Protocol); MarketCodec.WriteGuid(w, requestId); w.Write(ok); w.Write(message ?? ""); }));
         }
 
     }

@@ -35,12 +35,12 @@ namespace ValheimMarket
         /// </summary>
         internal readonly static Region[] Regions =
         {
-            new Region(-1, 1, "Meadows", "Fresh fields, honest work. What have you brought?", new[] { "Wood", "Stone", "Flint", "Raspberry", "Mushroom", "LeatherScraps", "Carrot" }, new[] { "CarrotSeeds", "BeechSeeds", "FirCone", "PineCone" }, new string[0]),
-            new Region(-2, 8, "Black Forest", "The forest is generous, if you survive it.", new[] { "Wood", "Stone", "Resin", "Blueberries", "Mushroom", "Carrot" }, new[] { "CarrotSeeds", "TurnipSeeds", "BeechSeeds", "FirCone", "PineCone" }, new[] { "CopperOre", "TinOre" }),
-            new Region(-3, 2, "Swamp", "Keep your boots dry and your coin close.", new[] { "Wood", "Stone", "Resin", "Turnip", "Carrot" }, new[] { "TurnipSeeds", "OnionSeeds", "FirCone", "PineCone" }, new[] { "CopperOre", "TinOre" }),
-            new Region(-4, 4, "Mountain", "Cold hands, warm trade. Show me your harvest.", new[] { "Wood", "Stone", "Onion", "Turnip" }, new[] { "OnionSeeds", "PineCone", "FirCone", "TurnipSeeds" }, new[] { "CopperOre", "TinOre" }),
-            new Region(-5, 16, "Plains", "A hard field makes a fine bargain.", new[] { "Wood", "Stone", "Barley", "Flax", "Onion" }, new[] { "OnionSeeds", "Barley", "Flax", "PineCone" }, new[] { "CopperOre", "TinOre" }),
-            new Region(-6, 512, "Mistlands", "The mist hides plenty. I pay for useful things.", new[] { "Wood", "Stone", "Barley", "Flax", "Onion" }, new[] { "OnionSeeds", "Barley", "Flax", "CarrotSeeds" }, new[] { "CopperOre", "TinOre" })
+            new Region(-1, (int)Heightmap.Biome.Meadows, "Meadows", "Fresh fields, honest work. What have you brought?", new[] { "Wood", "Stone", "Flint", "Raspberry", "Mushroom", "LeatherScraps", "Carrot" }, new[] { "CarrotSeeds", "BeechSeeds", "FirCone", "PineCone" }, new string[0]),
+            new Region(-2, (int)Heightmap.Biome.BlackForest, "Black Forest", "The forest is generous, if you survive it.", new[] { "Wood", "Stone", "Resin", "Blueberries", "Mushroom", "Carrot" }, new[] { "CarrotSeeds", "TurnipSeeds", "BeechSeeds", "FirCone", "PineCone" }, new[] { "CopperOre", "TinOre" }),
+            new Region(-3, (int)Heightmap.Biome.Swamp, "Swamp", "Keep your boots dry and your coin close.", new[] { "Wood", "Stone", "Resin", "Turnip", "Carrot" }, new[] { "TurnipSeeds", "OnionSeeds", "FirCone", "PineCone" }, new[] { "CopperOre", "TinOre" }),
+            new Region(-4, (int)Heightmap.Biome.Mountain, "Mountain", "Cold hands, warm trade. Show me your harvest.", new[] { "Wood", "Stone", "Onion", "Turnip" }, new[] { "OnionSeeds", "PineCone", "FirCone", "TurnipSeeds" }, new[] { "CopperOre", "TinOre" }),
+            new Region(-5, (int)Heightmap.Biome.Plains, "Plains", "A hard field makes a fine bargain.", new[] { "Wood", "Stone", "Barley", "Flax", "Onion" }, new[] { "OnionSeeds", "Barley", "Flax", "PineCone" }, new[] { "CopperOre", "TinOre" }),
+            new Region(-6, (int)Heightmap.Biome.Mistlands, "Mistlands", "The mist hides plenty. I pay for useful things.", new[] { "Wood", "Stone", "Barley", "Flax", "Onion" }, new[] { "OnionSeeds", "Barley", "Flax", "CarrotSeeds" }, new[] { "CopperOre", "TinOre" })
         };
 
         internal sealed class BuyRule

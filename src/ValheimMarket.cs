@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using UnityEngine;
 
@@ -9,7 +11,7 @@ namespace ValheimMarket
         private const string Rpc = "VM_MarketChunk_1";
         private const int ChunkSize = 3500;
         private sealed class Assembly { internal byte[][] Parts; internal int Count; internal DateTime Created = DateTime.UtcNow; }
-        private static readonly System.Collections.Generic.Dictionary<string, Assembly> incoming = new System.Collections.Generic.Dictionary<string, Assembly>();
+        private static readonly Dictionary<string, Assembly> incoming = new Dictionary<string, Assembly>();
         internal static void Register()
         {
             incoming.Clear();
@@ -17,7 +19,7 @@ namespace ValheimMarket
         }
         internal static void Send(long peer, byte[] data)
         {
-            if (data.Length > 1048576) throw new System.IO.InvalidDataException("Market message is too large");
+            if (data.Length > 1048576) throw new InvalidDataException("Market message is too large");
             string id = Guid.NewGuid().ToString("N"); int count = Math.Max(1, (data.Length + ChunkSize - 1) / ChunkSize);
             for (int i = 0; i < count; ++i) {
                 int n = Math.Min(ChunkSize, data.Length - i * ChunkSize); byte[] part = new byte[n];
@@ -37,7 +39,7 @@ namespace ValheimMarket
                 if (pending.Parts[index] == null) { pending.Parts[index] = part; ++pending.Count; }
                 if (pending.Count != count) return;
                 incoming.Remove(key);
-                using (System.IO.MemoryStream stream = new System.IO.MemoryStream()) {
+                using (MemoryStream stream = new MemoryStream()) {
                     foreach (byte[] item in pending.Parts) stream.Write(item, 0, item.Length);
                     byte[] data = stream.ToArray();
                     if (data.Length > 1048576) return;
@@ -54,7 +56,7 @@ namespace ValheimMarket
     internal sealed class MarketServer
     {
         private readonly MarketStore store; private readonly long worldId; private bool failed;
-        private readonly System.Collections.Generic.Dictionary<Guid, long> claimGrants = new System.Collections.Generic.Dictionary<Guid, long>();
+        private readonly Dictionary<Guid, long> claimGrants = new Dictionary<Guid, long>();
         internal MarketServer(long worldId)
         {
             this.worldId = worldId;
@@ -67,10 +69,10 @@ namespace ValheimMarket
             Guid requestId = Guid.Empty;
             bool completed = false;
             try {
-                using (System.IO.MemoryStream stream = new System.IO.MemoryStream(data))
-                using (System.IO.BinaryReader r = new System.IO.BinaryReader(stream)) {
+                using (MemoryStream stream = new MemoryStream(data))
+                using (BinaryReader r = new BinaryReader(stream)) {
                     WireKind kind = (WireKind)r.ReadByte(); int version = r.ReadInt32(); if (kind == WireKind.Request) requestId = MarketCodec.ReadGuid(r);
-                    if (version != MarketCodec.Protocol) throw new System.IO.InvalidDataException("Incompatible market mod version");
+                    if (version != MarketCodec.Protocol) throw new InvalidDataException("Incompatible market mod version");
                     if (store == null || failed) { if (kind == WireKind.Request) SendResult(sender, requestId, false, "Market save is unavailable"); return; }
                     if (kind == WireKind.ClaimAck) {
                         Guid ack = MarketCodec.ReadGuid(r); long recipient = MarketPlugin.PlayerIdForSender(sender);
@@ -80,42 +82,42 @@ namespace ValheimMarket
                         }
                         return;
                     }
-                    if (kind != WireKind.Request) throw new System.IO.InvalidDataException("Unknown market message");
+                    if (kind != WireKind.Request) throw new InvalidDataException("Unknown market message");
                     MarketAction action = (MarketAction)r.ReadByte(); ZDOID stallZdo = new ZDOID(r.ReadInt64(), r.ReadUInt32());
                     long selectedSeller = r.ReadInt64();
                     Guid entityId = MarketCodec.ReadGuid(r);
                     int amount = r.ReadInt32(); ItemBlob blob = r.ReadBoolean() ? ItemBlob.Read(r) : null;
-                    long actor = MarketPlugin.PlayerIdForSender(sender); if (actor == 0) throw new System.IO.InvalidDataException("Player is not ready");
+                    long actor = MarketPlugin.PlayerIdForSender(sender); if (actor == 0) throw new InvalidDataException("Player is not ready");
                     ZDO station = RequireNearbyStall(sender, stallZdo);
                     bool isNpcStall = station.GetPrefab() == MarketPlugin.NpcStallPrefab.GetStableHashCode();
                     long shopOwner = isNpcStall ? WorldNpcManager.ShopFor(station) : station.GetLong(ZDOVars.s_creator, 0);
-                    if (isNpcStall && shopOwner == 0) throw new System.IO.InvalidDataException("This trader is still preparing the stall");
-                    if (isNpcStall && !MarketPlugin.EnableNpcMerchant.Value && action != MarketAction.Snapshot && action != MarketAction.Collect) throw new System.IO.InvalidDataException("NPC merchant is disabled on this server");
+                    if (isNpcStall && shopOwner == 0) throw new InvalidDataException("This trader is still preparing the stall");
+                    if (isNpcStall && !MarketPlugin.EnableNpcMerchant.Value && action != MarketAction.Snapshot && action != MarketAction.Collect) throw new InvalidDataException("NPC merchant is disabled on this server");
                     if (action == MarketAction.Snapshot) {
                         long snapshotOwner = selectedSeller == 0 ? shopOwner : selectedSeller;
                         if (snapshotOwner == shopOwner) GrantClaims(sender, shopOwner, actor);
                         SendSnapshot(sender, snapshotOwner); return;
                     }
                     if (store.WasCompleted(requestId)) { completed = true; SendResult(sender, requestId, true, "Already processed"); GrantClaims(sender, shopOwner, actor); SendSnapshot(sender, shopOwner); return; }
-                    if (isNpcStall && action != MarketAction.Collect && !WorldNpcManager.IsAliveAt(station)) throw new System.IO.InvalidDataException("The trader will return after two in-game days");
-                    if (isNpcStall && action != MarketAction.Collect && WorldNpcManager.IsHostileAt(station)) throw new System.IO.InvalidDataException("Edda refuses to trade while hostile");
+                    if (isNpcStall && action != MarketAction.Collect && !WorldNpcManager.IsAliveAt(station)) throw new InvalidDataException("The trader will return after two in-game days");
+                    if (isNpcStall && action != MarketAction.Collect && WorldNpcManager.IsHostileAt(station)) throw new InvalidDataException("Edda refuses to trade while hostile");
                     string result;
                     switch (action) {
                         case MarketAction.SellToNpc:
-                            if (!isNpcStall || blob == null) throw new System.IO.InvalidDataException("Visit Edda's stall with goods to sell");
+                            if (!isNpcStall || blob == null) throw new InvalidDataException("Visit Edda's stall with goods to sell");
                             result = store.SellToNpc(requestId, shopOwner, actor, blob); break;
                         case MarketAction.CreateListing:
-                            if (isNpcStall || shopOwner != actor) throw new System.IO.InvalidDataException("Only the shop owner may post here");
-                            if (blob == null) throw new System.IO.InvalidDataException("Select an item");
+                            if (isNpcStall || shopOwner != actor) throw new InvalidDataException("Only the shop owner may post here");
+                            if (blob == null) throw new InvalidDataException("Select an item");
                             result = store.CreateListing(requestId, actor, MarketPlugin.PlayerNameForSender(sender), blob, amount); break;
                         case MarketAction.Buy:
                             if (isNpcStall) result = store.BuyFromNpc(requestId, actor, NpcMerchant.Stock(worldId, WorldNpcManager.GameDay, shopOwner).FirstOrDefault(x => x.Id == entityId), amount);
                             else { RequireListingShop(entityId, shopOwner); result = store.Buy(requestId, entityId, actor, amount); }
                             break;
                         case MarketAction.MakeOffer:
-                            if (isNpcStall) throw new System.IO.InvalidDataException("Edda does not barter");
+                            if (isNpcStall) throw new InvalidDataException("Edda does not barter");
                             RequireListingShop(entityId, shopOwner);
-                            if (blob == null) throw new System.IO.InvalidDataException("Select an item");
+                            if (blob == null) throw new InvalidDataException("Select an item");
                             result = store.MakeOffer(requestId, entityId, actor, MarketPlugin.PlayerNameForSender(sender), blob); break;
                         case MarketAction.AcceptOffer: RequireOfferShop(entityId, shopOwner); result = store.AcceptOffer(requestId, entityId, actor); break;
                         case MarketAction.RejectOffer: RequireOfferShop(entityId, shopOwner); result = store.RejectOffer(requestId, entityId, actor); break;
@@ -123,43 +125,43 @@ namespace ValheimMarket
                         case MarketAction.CancelOffer: RequireOfferShop(entityId, shopOwner); result = store.CancelOffer(requestId, entityId, actor); break;
                         case MarketAction.Collect:
                             Claim claim = store.FindClaim(entityId);
-                            if (claim == null || claim.ShopOwner != shopOwner || claim.Recipient != actor) throw new System.IO.InvalidDataException("This collection is unavailable");
+                            if (claim == null || claim.ShopOwner != shopOwner || claim.Recipient != actor) throw new InvalidDataException("This collection is unavailable");
                             SendClaimGrant(sender, claim);
                             return;
-                        default: throw new System.IO.InvalidDataException("Unknown market action");
+                        default: throw new InvalidDataException("Unknown market action");
                     }
                     completed = true; SendResult(sender, requestId, true, result); GrantClaims(sender, shopOwner, actor); SendSnapshot(sender, shopOwner);
                 }
             } catch (Exception ex) {
-                if (!completed && ((ex is System.IO.IOException && !(ex is System.IO.EndOfStreamException)) || ex is UnauthorizedAccessException)) failed = true;
+                if (!completed && ((ex is IOException && !(ex is EndOfStreamException)) || ex is UnauthorizedAccessException)) failed = true;
                 MarketPlugin.Instance.Log.LogWarning("Market request failed: " + ex.Message);
                 if (!completed) SendResult(sender, requestId, false, ex.Message);
             }
         }
 
-        private void RequireListingShop(Guid id, long owner) { if (store.FindListing(id)?.Seller != owner) throw new System.IO.InvalidDataException("Visit the selling stall"); }
-        private void RequireOfferShop(Guid id, long owner) { if (store.FindOffer(id)?.Seller != owner) throw new System.IO.InvalidDataException("Visit the selling stall"); }
+        private void RequireListingShop(Guid id, long owner) { if (store.FindListing(id)?.Seller != owner) throw new InvalidDataException("Visit the selling stall"); }
+        private void RequireOfferShop(Guid id, long owner) { if (store.FindOffer(id)?.Seller != owner) throw new InvalidDataException("Visit the selling stall"); }
 
         private ZDO RequireNearbyStall(long sender, ZDOID id)
         {
             ZDO zdo = ZDOMan.instance?.GetZDO(id);
-            if (zdo == null || !zdo.IsValid() || (zdo.GetPrefab() != MarketPlugin.StallPrefab.GetStableHashCode() && zdo.GetPrefab() != MarketPlugin.NpcStallPrefab.GetStableHashCode())) throw new System.IO.InvalidDataException("Market stall is unavailable");
+            if (zdo == null || !zdo.IsValid() || (zdo.GetPrefab() != MarketPlugin.StallPrefab.GetStableHashCode() && zdo.GetPrefab() != MarketPlugin.NpcStallPrefab.GetStableHashCode())) throw new InvalidDataException("Market stall is unavailable");
             Vector3 playerPosition;
             if (sender == ZNet.GetUID()) {
-                if (Player.m_localPlayer == null) throw new System.IO.InvalidDataException("Player is not ready");
+                if (Player.m_localPlayer == null) throw new InvalidDataException("Player is not ready");
                 playerPosition = Player.m_localPlayer.transform.position;
             } else {
                 ZNetPeer peer = ZNet.instance.GetPeer(sender);
-                if (peer == null || peer.m_characterID.IsNone()) throw new System.IO.InvalidDataException("Player is not ready");
+                if (peer == null || peer.m_characterID.IsNone()) throw new InvalidDataException("Player is not ready");
                 playerPosition = peer.m_refPos;
             }
-            if (Vector3.Distance(playerPosition, zdo.GetPosition()) > 8f) throw new System.IO.InvalidDataException("Move closer to the market stall");
+            if (Vector3.Distance(playerPosition, zdo.GetPosition()) > 8f) throw new InvalidDataException("Move closer to the market stall");
             return zdo;
         }
 
-        private System.Collections.Generic.List<ZDO> AllStalls()
+        private List<ZDO> AllStalls()
         {
-            System.Collections.Generic.List<ZDO> stalls = WorldNpcManager.All(MarketPlugin.StallPrefab); stalls.AddRange(WorldNpcManager.All(MarketPlugin.NpcStallPrefab)); return stalls;
+            List<ZDO> stalls = WorldNpcManager.All(MarketPlugin.StallPrefab); stalls.AddRange(WorldNpcManager.All(MarketPlugin.NpcStallPrefab)); return stalls;
         }
 
         private void GrantClaims(long peer, long shopOwner, long recipient)
@@ -175,11 +177,11 @@ namespace ValheimMarket
 
         private void SendSnapshot(long peer, long selectedOwner)
         {
-            System.Collections.Generic.List<ZDO> stalls = AllStalls(); long actor = MarketPlugin.PlayerIdForSender(peer);
+            List<ZDO> stalls = AllStalls(); long actor = MarketPlugin.PlayerIdForSender(peer);
             Vector3 position = peer == ZNet.GetUID() && Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : ZNet.instance.GetPeer(peer)?.m_refPos ?? Vector3.zero;
             MarketSnapshot snapshot = new MarketSnapshot { ShopOwner = selectedOwner, NpcEnabled = MarketPlugin.EnableNpcMerchant.Value };
-            System.Collections.Generic.List<ZDO> npcStalls = stalls.Where(x => x.GetPrefab() == MarketPlugin.NpcStallPrefab.GetStableHashCode()).ToList();
-            var livingSites = new System.Collections.Generic.HashSet<string>(WorldNpcManager.All(MarketPlugin.NpcCharacterPrefabName).Where(x => x.GetFloat(ZDOVars.s_health, 1f) > 0).Select(x => x.GetString(WorldNpcManager.SiteKey, "")));
+            List<ZDO> npcStalls = stalls.Where(x => x.GetPrefab() == MarketPlugin.NpcStallPrefab.GetStableHashCode()).ToList();
+            var livingSites = new HashSet<string>(WorldNpcManager.All(MarketPlugin.NpcCharacterPrefabName).Where(x => x.GetFloat(ZDOVars.s_health, 1f) > 0).Select(x => x.GetString(WorldNpcManager.SiteKey, "")));
             if (npcStalls.Count > 0) {
                 foreach (var group in npcStalls.GroupBy(WorldNpcManager.ShopFor).Where(x => NpcMerchant.IsOwner(x.Key))) {
                     ZDO representative = group.OrderBy(x => livingSites.Contains(x.GetString(WorldNpcManager.SiteKey, "")) ? 0 : 1).ThenBy(x => Vector3.Distance(position, x.GetPosition())).First();

@@ -10,7 +10,7 @@ namespace ValheimMarket
         /// Pins of this type are treated as trader pins only when their name also starts with the
         /// trader prefix, so other Icon3 pins keep their look.
         /// </summary>
-        const Minimap.PinType SavedPinType = Minimap.PinType.Icon3;
+        const Minimap.PinType TraderPinType = Minimap.PinType.Icon3;
 
         internal static void Discover(Vector3 position, long shopOwner)
         {
@@ -21,7 +21,7 @@ namespace ValheimMarket
 
             Minimap.instance.DiscoverLocation(
                 position,
-                SavedPinType,
+                TraderPinType,
                 NpcMerchant.ShopName(shopOwner),
                 false
             );
@@ -29,7 +29,7 @@ namespace ValheimMarket
 
         internal static void Style(Minimap map, Minimap.PinData pin)
         {
-            if (pin == null || pin.m_type != SavedPinType || pin.m_name == null)
+            if (pin == null || pin.m_type != TraderPinType || pin.m_name == null)
                 return;
 
             // The prefix must match ShopName exactly, including the bullet separator, or the pin

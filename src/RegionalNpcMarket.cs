@@ -221,14 +221,14 @@ namespace ValheimMarket
             Vector3 position = stall.GetPosition() + stall.GetRotation() * new Vector3(-1.95f, 0f, -0.35f);
             GameObject character = UnityEngine.Object.Instantiate(MarketPlugin.NpcCharacterPrefab, position, stall.GetRotation());
             ZNetView view = character.GetComponent<ZNetView>();
-            Character simulation = character.GetComponent<Character>();
+            Character trader = character.GetComponent<Character>();
             // Without a network view, ZDO or Character the instance can't be tagged with a site,
             // so it is discarded and the attempt reports failure.
-            if (view == null || view.GetZDO() == null || simulation == null) { UnityEngine.Object.Destroy(character); return false; }
+            if (view == null || view.GetZDO() == null || trader == null) { UnityEngine.Object.Destroy(character); return false; }
             view.GetZDO().Set(SiteKey, stall.GetString(SiteKey, ""));
             view.GetZDO().Set(BiomeKey, stall.GetInt(BiomeKey, 0));
-            simulation.SetLevel(4);
-            simulation.SetHealth(simulation.GetMaxHealth());
+            trader.SetLevel(4);
+            trader.SetHealth(trader.GetMaxHealth());
             character.GetComponent<BaseAI>()?.SetPatrolPoint();
             return true;
         }

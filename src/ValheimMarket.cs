@@ -185,8 +185,8 @@ namespace ValheimMarket
             if (npcStalls.Count > 0) {
                 foreach (var group in npcStalls.GroupBy(WorldNpcManager.ShopFor).Where(x => NpcMerchant.IsOwner(x.Key))) {
                     ZDO representative = group.OrderBy(x => livingSites.Contains(x.GetString(WorldNpcManager.SiteKey, "")) ? 0 : 1).ThenBy(x => Vector3.Distance(position, x.GetPosition())).First();
-                    bool permanentShopIsAvailable = snapshot.NpcEnabled && group.Any(x => livingSites.Contains(x.GetString(WorldNpcManager.SiteKey, "")));
-                    snapshot.Shops.Add(new ShopSummary { Owner = group.Key, Name = NpcMerchant.ShopName(group.Key), Listings = permanentShopIsAvailable ? NpcMerchant.Stock(worldId, WorldNpcManager.GameDay, group.Key).Count : 0, NearestStall = representative.GetPosition() });
+                    bool traderIsAlive = snapshot.NpcEnabled && group.Any(x => livingSites.Contains(x.GetString(WorldNpcManager.SiteKey, "")));
+                    snapshot.Shops.Add(new ShopSummary { Owner = group.Key, Name = NpcMerchant.ShopName(group.Key), Listings = traderIsAlive ? NpcMerchant.Stock(worldId, WorldNpcManager.GameDay, group.Key).Count : 0, NearestStall = representative.GetPosition() });
                 }
                 ZDO selectedNpc = npcStalls.Where(x => WorldNpcManager.ShopFor(x) == selectedOwner && Vector3.Distance(position, x.GetPosition()) < 9f).OrderBy(x => Vector3.Distance(position, x.GetPosition())).FirstOrDefault();
                 if (selectedNpc != null) {
